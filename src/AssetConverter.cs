@@ -1,3 +1,7 @@
+using System.Buffers.Binary;
+using System.Diagnostics;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -158,5 +162,173 @@ internal static class AssetConverter
             }
         }
     }
-
+    /// <summary>
+    /// Converts every extracted file: Color textures to PNG, songs to Ogg Vorbis with FFmpeg and
+    /// XACT banks to WAV, and copies the data files unchanged. A failed file is logged and the run
+    /// goes on; Ready is false if any file failed.
+    /// </summary>
+    internal static Result AnalyzeAndConvert(
+        string rawRoot, string outputRoot, string reportFile, Action<int, int, string> progress, string ffmpeg)
+    {
+        var root = rawRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var files = Directory.GetFiles(root, "*", SearchOption.AllDirectories)
+            .Select(f => f[(root.Length + 1)..].Replace('\\', '/'))
+            .Where(f => f != "_extraction_v302.ok")
+            .OrderBy(f => f, StringComparer.Ordinal)
+            .ToList();
+        var cache = Path.GetFullPath(Path.Combine(outputRoot, "..", "Cache"));
+        var log = new List<string>();
+        int xnb = 0, compressed = 0, plain = 0, textures = 0, audio = 0, unsupported = 0, wav = 0, failed = 0;
+        Directory.CreateDirectory(outputRoot);
+        for (var index = 0; index < files.Count; index++)
+        {
+            var relative = files[index];
+            var file = Path.Combine(root, relative);
+            var name = Path.GetFileNameWithoutExtension(file);
+            try
+            {
+                switch (Path.GetExtension(file).ToLowerInvariant())
+                {
+                    case ".xnb":
+                        xnb++;
+                        using (var reader = new BinaryReader(File.OpenRead(file)))
+                        {
+                            if (!reader.ReadBytes(3).AsSpan().SequenceEqual("XNB"u8))
+                            {
+                                throw new InvalidDataException("En-tete XNB invalide");
+                            }
+                            // Xbox 360 content is written for a big-endian machine.
+                            var big = reader.ReadByte() == 'x';
+                            reader.ReadByte();
+                            var flags = reader.ReadByte();
+                            reader.ReadInt32();
+                            if ((flags & 0x80) != 0)
+                            {
+                                compressed++;
+                                unsupported++;
+                                log.Add("XNB COMPRESSE (XMemCompress non gere) : " + relative);
+                                break;
+                            }
+                            plain++;
+                            var readers = new string[Read7Bit(reader)];
+                            for (var i = 0; i < readers.Length; i++)
+                            {
+                                readers[i] = Encoding.UTF8.GetString(reader.ReadBytes(Read7Bit(reader)));
+                                reader.ReadInt32();
+                            }
+                            Read7Bit(reader);
+                            var primary = Read7Bit(reader);
+                            if (primary < 1 || primary > readers.Length)
+                            {
+                                throw new InvalidDataException("Lecteur XNB principal invalide");
+                            }
+                            var type = readers[primary - 1];
+                            if (type.StartsWith("Microsoft.Xna.Framework.Content.SongReader", StringComparison.Ordinal))
+                            {
+                                log.Add("XNB SONG : " + relative + " ; renvoie vers le WMA");
+                                break;
+                            }
+                            if (!type.StartsWith("Microsoft.Xna.Framework.Content.Texture2DReader", StringComparison.Ordinal))
+                            {
+                                unsupported++;
+                                log.Add("XNB TYPE NON GERE : " + relative + " ; " + type);
+                                break;
+                            }
+                            int Int32() => big ? BinaryPrimitives.ReverseEndianness(reader.ReadInt32()) : reader.ReadInt32();
+                            int format = Int32(), width = Int32(), height = Int32();
+                            Int32();
+                            var bytes = Int32();
+                            if (format != 0 || !ReferenceDimensions.TryGetValue(name, out var reference) || reference != (width, height))
+                            {
+                                unsupported++;
+                                log.Add($"TEXTURE NON GEREE : {relative} ; format={format} ; {width}x{height}");
+                                break;
+                            }
+                            var dest = Path.Combine(outputRoot, "Textures", name + ".png");
+                            var key = CacheKey(file, "XNB Texture2D Color -> PNG ARGB32");
+                            if (TryReuse(cache, key, ".png", dest))
+                            {
+                                textures++;
+                                log.Add("PNG REUTILISE : " + relative);
+                                break;
+                            }
+                            if (bytes != width * height * 4)
+                            {
+                                throw new InvalidDataException("Taille de texture invalide");
+                            }
+                            // Each pixel word holds R in its low byte, then G, B and A.
+                            var pixels = new int[width * height];
+                            for (var i = 0; i < pixels.Length; i++)
+                            {
+                                var word = (uint)Int32();
+                                pixels[i] = (int)((word & 0xFF000000) | ((word & 0xFF) << 16) | (word & 0xFF00) | ((word >> 16) & 0xFF));
+                            }
+                            Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                            using (var bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb))
+                            {
+                                var data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+                                Marshal.Copy(pixels, 0, data.Scan0, pixels.Length);
+                                bitmap.UnlockBits(data);
+                                bitmap.Save(dest, ImageFormat.Png);
+                            }
+                            SaveCache(cache, key, ".png", dest, log);
+                            textures++;
+                            log.Add("PNG OK : " + relative);
+                        }
+                        break;
+                    case ".wma":
+                    {
+                        var dest = Path.Combine(outputRoot, "Songs", name + ".ogg");
+                        const string recipe = "-vn -c:a libvorbis -q:a 5";
+                        var key = CacheKey(file, "ffmpeg " + recipe);
+                        if (TryReuse(cache, key, ".ogg", dest))
+                        {
+                            audio++;
+                            log.Add("OGG REUTILISE : " + relative);
+                            break;
+                        }
+                        Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                        using (var process = Process.Start(new ProcessStartInfo(ffmpeg, $"-y -v error -i \"{file}\" {recipe} \"{dest}\"")
+                        {
+                            UseShellExecute = false,
+                            CreateNoWindow = true,
+                            RedirectStandardError = true
+                        })!)
+                        {
+                            var errors = process.StandardError.ReadToEnd();
+                            process.WaitForExit();
+                            if (process.ExitCode != 0)
+                            {
+                                throw new InvalidDataException($"FFmpeg code {process.ExitCode} : {errors.Trim()}");
+                            }
+                        }
+                        SaveCache(cache, key, ".ogg", dest, log);
+                        audio++;
+                        log.Add("OGG OK : " + relative);
+                        break;
+                    }
+                    case ".xwb" or ".xsb" or ".xgs":
+                        wav += XactAnalyzer.Inspect(file, outputRoot, log);
+                        break;
+                    default:
+                    {
+                        var dest = Path.Combine(outputRoot, relative);
+                        Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                        File.Copy(file, dest, true);
+                        break;
+                    }
+                }
+            }
+            catch (Exception ex) when (ex is InvalidDataException or IOException or OverflowException)
+            {
+                failed++;
+                log.Add("ECHEC : " + relative + " ; " + ex.Message);
+            }
+            progress(index + 1, files.Count, relative);
+        }
+        log.Add($"CONVERSION : {files.Count} fichiers ; XNB {xnb} (compresses {compressed}, simples {plain}) ; " +
+            $"PNG {textures} ; OGG {audio} ; WAV {wav} ; non geres {unsupported} ; echecs {failed}");
+        File.AppendAllText(reportFile, "\n" + string.Join("\n", log) + "\n");
+        return new Result(files.Count, xnb, compressed, plain, textures, audio, unsupported, reportFile, failed == 0, wav);
+    }
 }
