@@ -25,6 +25,12 @@ static class FfmpegDependency
     }
     internal static string Ensure(string settings, Action<string> status)
     {
+        // The pinned build below is for Windows; elsewhere the system's FFmpeg on PATH is used.
+        if (!OperatingSystem.IsWindows())
+        {
+            status("FFmpeg du systeme utilise (hors Windows).");
+            return "ffmpeg";
+        }
         string dir = Path.Combine(settings, "Tools", "FFmpeg");
         Directory.CreateDirectory(dir);
         string archive = Path.Combine(dir, Name + ".zip");

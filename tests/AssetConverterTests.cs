@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text;
 
 namespace PixelBoarderStandalone.Tests;
@@ -18,14 +17,6 @@ public class AssetConverterTests
         File.WriteAllBytes(path, data);
     }
 
-    internal static void WriteSong(string path)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        using var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", $"-y -v error -f lavfi -i sine=frequency=440:duration=0.5 -c:a wmav2 \"{path}\"") { UseShellExecute = false })!;
-        ffmpeg.WaitForExit();
-        Assert.Equal(0, ffmpeg.ExitCode);
-    }
-
     [Fact]
     public void AnalyzeAndConvertWritesPngOggWavAndCopiesDataThenReusesTheCache()
     {
@@ -34,7 +25,7 @@ public class AssetConverterTests
         var line = Enumerable.Range(0, 2 * 8).Select(i => 0x80FF0000u | (uint)i).ToArray();
         Write(folder, "Textures/snowboard.xnb", Made.Texture('x', 48, 16, board));
         Write(folder, "Textures/debug_line.xnb", Made.Texture('w', 2, 8, line));
-        WriteSong(Path.Combine(folder, "Raw", "Songs", "Youdo_Sunshine_On_Your_Face.wma"));
+        Made.Song(Path.Combine(folder, "Raw", "Songs", "Youdo_Sunshine_On_Your_Face.wma"));
         Write(folder, "Audio/Wave Bank.xwb", Made.Bank(false, Made.Pcm(1, 22050, true), [[1, 2, 3, 4]]));
         Write(folder, "Scenes/easy/01_olympic_jump.xml", Encoding.UTF8.GetBytes("<Scene />"));
         Write(folder, "_extraction_v302.ok", []);

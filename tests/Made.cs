@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Diagnostics;
 using System.Text;
 
 namespace PixelBoarderStandalone.Tests;
@@ -48,6 +49,49 @@ internal static class Made
             body.Write(bytes, 0, 4);
         }
         return Xnb(body.ToArray(), platform, flags);
+    }
+
+    /// <summary>Half a second of sine that Debian's FFmpeg encodes as WMA.</summary>
+    internal static byte[] Song(string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", $"-y -v error -f lavfi -i sine=frequency=440:duration=0.5 -c:a wmav2 \"{path}\"") { UseShellExecute = false })!;
+        ffmpeg.WaitForExit();
+        Assert.Equal(0, ffmpeg.ExitCode);
+        return File.ReadAllBytes(path);
+    }
+
+    /// <summary>
+    /// Runs the form on an STA thread of its own with a message loop, and returns it once shown;
+    /// the test reads and acts on it through Invoke.
+    /// </summary>
+    internal static T Show<T>(Func<T> create) where T : Form
+    {
+        T? form = null;
+        using var shown = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            form = create();
+            form.Shown += (_, _) => shown.Set();
+            Application.Run(form);
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.IsBackground = true;
+        thread.Start();
+        Assert.True(shown.Wait(TimeSpan.FromSeconds(30)));
+        return form!;
+    }
+
+    internal static T On<T>(Form form, Func<T> read) => (T)form.Invoke(read);
+
+    internal static void Until(Func<bool> condition, int seconds = 120)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < end, "Temps depasse");
+            Thread.Sleep(100);
+        }
     }
 
     internal static byte[] Wma() => [0x30, 0x26, 0xB2, 0x75, 0x8E, 0x66, 0xCF, 0x11, 0xA6, 0xD9];
