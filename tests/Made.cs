@@ -1,5 +1,7 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
+using System.Drawing.Imaging;
+using System.Reflection;
 using System.Text;
 
 namespace PixelBoarderStandalone.Tests;
@@ -61,28 +63,44 @@ internal static class Made
         return File.ReadAllBytes(path);
     }
 
-    /// <summary>
-    /// Runs the form on an STA thread of its own with a message loop, and returns it once shown;
-    /// the test reads and acts on it through Invoke.
-    /// </summary>
-    internal static T Show<T>(Func<T> create) where T : Form
+    private static readonly Lazy<Control> Ui = new(() =>
     {
-        T? form = null;
-        using var shown = new ManualResetEventSlim();
+        Control? parking = null;
+        using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            form = create();
-            form.Shown += (_, _) => shown.Set();
-            Application.Run(form);
+            parking = new Control();
+            parking.CreateControl();
+            ready.Set();
+            Application.Run();
         });
         thread.SetApartmentState(ApartmentState.STA);
         thread.IsBackground = true;
         thread.Start();
+        ready.Wait();
+        return parking!;
+    });
+
+    /// <summary>
+    /// Shows the form on the one STA thread that runs every test window (Mono's Windows Forms
+    /// posts async continuations to the first UI thread), and returns it once shown; the test
+    /// reads and acts on it through Invoke.
+    /// </summary>
+    internal static T Show<T>(Func<T> create) where T : Form
+    {
+        using var shown = new ManualResetEventSlim();
+        var form = On(Ui.Value, () =>
+        {
+            var made = create();
+            made.Shown += (_, _) => shown.Set();
+            made.Show();
+            return made;
+        });
         Assert.True(shown.Wait(TimeSpan.FromSeconds(30)));
-        return form!;
+        return form;
     }
 
-    internal static T On<T>(Form form, Func<T> read) => (T)form.Invoke(read);
+    internal static T On<T>(Control form, Func<T> read) => (T)form.Invoke(read);
 
     internal static void Until(Func<bool> condition, int seconds = 120)
     {
@@ -202,5 +220,63 @@ internal static class Made
             waves[i].CopyTo(bank, data + offset);
         }
         return bank;
+    }
+
+    internal static T Field<T>(Type type, string name) =>
+        (T)type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+
+    internal static void Png(string path, int width, int height, Func<int, int, Color>? paint = null)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
+        if (paint is not null)
+            for (var y = 0; y < height; y++)
+                for (var x = 0; x < width; x++)
+                    bitmap.SetPixel(x, y, paint(x, y));
+        bitmap.Save(path, ImageFormat.Png);
+    }
+
+    /// <summary>
+    /// A converted folder as RuntimeContent.Prepare expects it: every texture at its reference
+    /// size, a snowboard whose left half lies under the mask in the three reds, the songs, sounds,
+    /// font, sprites, menu, scenes and tutorial.
+    /// </summary>
+    internal static AssetConverter.Result Converted(string root)
+    {
+        void Text(string relative, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, relative))!);
+            File.WriteAllText(Path.Combine(root, relative), text);
+        }
+        var sizes = Field<Dictionary<string, (int Width, int Height)>>(typeof(AssetConverter), "ReferenceDimensions");
+        var textures = Field<string[]>(typeof(RuntimeContent), "Textures");
+        foreach (var texture in textures)
+        {
+            var size = sizes[Path.GetFileNameWithoutExtension(texture)];
+            Png(Path.Combine(root, "Textures", texture), size.Width, size.Height);
+        }
+        int[] reds = [0x90, 0xB3, 0xD8];
+        Png(Path.Combine(root, "Textures", "snowboard.png"), 48, 16, (x, y) => Color.FromArgb(200, reds[x % 3], 0x10, 0x20));
+        Png(Path.Combine(root, "Textures", "snowboard_mask.png"), 48, 16, (x, _) => x < 24 ? Color.Red : Color.Black);
+        var songs = Field<string[]>(typeof(RuntimeContent), "Songs");
+        var sounds = Field<string[]>(typeof(RuntimeContent), "Sounds");
+        foreach (var song in songs) Text($"Songs/{song}.ogg", "OggS");
+        foreach (var sound in sounds) Text($"Sounds/{sound}.wav", "RIFF");
+        Text("Fonts/font_main.xml", "<Font>" + string.Concat(Enumerable.Range(32, 95).Select(c =>
+            $"<Glyph value=\"&#{c};\" left=\"{c}\" top=\"0\" width=\"8\" height=\"8\" />")) + "</Font>");
+        foreach (var sprite in "catapult-platform sign-rb rocket girder sign-right lift-wire plinko1 sign-caution banner-pfs plinko2 tree-02 tree-01 sign-down catapult-lift redline ramp-top sign-left banner-mesh sign-up lift-pole banner-pf pf-logo catapult-side phone rock-01 ramp-side level-end lift-chair tree-03".Split(' '))
+            Text($"Sprites/{sprite.ToUpperInvariant()}.pixelsprite", "<Sprite><Settings diffuserect=\"0 0 4 2\" depthScale=\"1.5\" /></Sprite>");
+        Text("Menus/Main.menu", "<Menu name=\"Main\"><Item name=\"Play\" /><Item name=\"Settings\"><Item name=\"Sound\" /><Item name=\"Screen Setup\" />" +
+            "<Item name=\"Music\" /><Item name=\"Storage Device\" /><Item name=\"Controls\" /><Item name=\"Back\" back=\"true\" /></Item></Menu>");
+        const string scene = "<Scene><Curve Type=\"Rail\" Position=\"10 20\"><Point center=\"0 0\" handle1=\"-1 0\" handle2=\"1 0\" />" +
+            "<Point center=\"40 10\" /></Curve><AABB Name=\"rampe\" Position=\"5 5\" Size=\"10 4\" /><Node Type=\"Start\" Position=\"0 0\" /></Scene>";
+        foreach (var file in ("easy/01_olympic_jump easy/05_not_too_bad easy/08_wooden_ramp easy/11_keep_it_smooth easy/15_ramps_and_rails medium/20_big_loop " +
+            "medium/22_bigger_and_higher medium/25_step_up medium/30_blast_off medium/33_zig_zag medium/36_blue_run medium/40_chasm hard/45_spines " +
+            "hard/50_steep_start hard/55_rocket_site hard/60_lift_me_up hard/90_master_thesis unique/91_crash_course unique/92_plinko unique/93_free_flight").Split(' '))
+            Text($"Scenes/{file}.xml", scene);
+        Text("Tutorial/tutorial.xml", scene);
+        Text("Tutorial/steps.xml", "<Steps>" + string.Concat(new[] { "Control Basics", "Controls Quiz", "Basic Jumping", "Advanced Jumping", "Rockets and Lifts" }.Select(series =>
+            $"<Series name=\"{series}\" /><TutorialStep spawn=\"1 2\" text=\"{series}\"><Arrow x=\"3\" /></TutorialStep>")) + "</Steps>");
+        return new AssetConverter.Result(0, 0, 0, 0, textures.Length, songs.Length, 0, Path.Combine(root, "report.txt"), true, sounds.Length);
     }
 }
