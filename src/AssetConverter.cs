@@ -180,6 +180,22 @@ internal static class AssetConverter
         var log = new List<string>();
         int xnb = 0, compressed = 0, plain = 0, textures = 0, audio = 0, unsupported = 0, wav = 0, failed = 0;
         Directory.CreateDirectory(outputRoot);
+        // Copies a cached output for this source and recipe, or converts and caches it; either way
+        // the output counts as converted.
+        void Cached(string file, string relative, string recipe, string dest, Action convert)
+        {
+            var extension = Path.GetExtension(dest);
+            var key = CacheKey(file, recipe);
+            if (TryReuse(cache, key, extension, dest))
+            {
+                log.Add(extension.TrimStart('.').ToUpperInvariant() + " REUTILISE : " + relative);
+                return;
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+            convert();
+            SaveCache(cache, key, extension, dest, log);
+            log.Add(extension.TrimStart('.').ToUpperInvariant() + " OK : " + relative);
+        }
         for (var index = 0; index < files.Count; index++)
         {
             var relative = files[index];
@@ -244,67 +260,49 @@ internal static class AssetConverter
                                 log.Add($"TEXTURE NON GEREE : {relative} ; format={format} ; {width}x{height}");
                                 break;
                             }
-                            var dest = Path.Combine(outputRoot, "Textures", name + ".png");
-                            var key = CacheKey(file, "XNB Texture2D Color -> PNG ARGB32");
-                            if (TryReuse(cache, key, ".png", dest))
-                            {
-                                textures++;
-                                log.Add("PNG REUTILISE : " + relative);
-                                break;
-                            }
                             if (bytes != width * height * 4)
                             {
                                 throw new InvalidDataException("Taille de texture invalide");
                             }
-                            // Each pixel word holds R in its low byte, then G, B and A.
-                            var pixels = new int[width * height];
-                            for (var i = 0; i < pixels.Length; i++)
+                            var dest = Path.Combine(outputRoot, "Textures", name + ".png");
+                            Cached(file, relative, "XNB Texture2D Color -> PNG ARGB32", dest, () =>
                             {
-                                var word = (uint)Int32();
-                                pixels[i] = (int)((word & 0xFF000000) | ((word & 0xFF) << 16) | (word & 0xFF00) | ((word >> 16) & 0xFF));
-                            }
-                            Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                            using (var bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb))
-                            {
+                                // Each pixel word holds R in its low byte, then G, B and A.
+                                var pixels = new int[width * height];
+                                for (var i = 0; i < pixels.Length; i++)
+                                {
+                                    var word = (uint)Int32();
+                                    pixels[i] = (int)((word & 0xFF000000) | ((word & 0xFF) << 16) | (word & 0xFF00) | ((word >> 16) & 0xFF));
+                                }
+                                using var bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
                                 var data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
                                 Marshal.Copy(pixels, 0, data.Scan0, pixels.Length);
                                 bitmap.UnlockBits(data);
                                 bitmap.Save(dest, ImageFormat.Png);
-                            }
-                            SaveCache(cache, key, ".png", dest, log);
+                            });
                             textures++;
-                            log.Add("PNG OK : " + relative);
                         }
                         break;
                     case ".wma":
                     {
                         var dest = Path.Combine(outputRoot, "Songs", name + ".ogg");
                         const string recipe = "-vn -c:a libvorbis -q:a 5";
-                        var key = CacheKey(file, "ffmpeg " + recipe);
-                        if (TryReuse(cache, key, ".ogg", dest))
+                        Cached(file, relative, "ffmpeg " + recipe, dest, () =>
                         {
-                            audio++;
-                            log.Add("OGG REUTILISE : " + relative);
-                            break;
-                        }
-                        Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                        using (var process = Process.Start(new ProcessStartInfo(ffmpeg, $"-y -v error -i \"{file}\" {recipe} \"{dest}\"")
-                        {
-                            UseShellExecute = false,
-                            CreateNoWindow = true,
-                            RedirectStandardError = true
-                        })!)
-                        {
+                            using var process = Process.Start(new ProcessStartInfo(ffmpeg, $"-y -v error -i \"{file}\" {recipe} \"{dest}\"")
+                            {
+                                UseShellExecute = false,
+                                CreateNoWindow = true,
+                                RedirectStandardError = true
+                            })!;
                             var errors = process.StandardError.ReadToEnd();
                             process.WaitForExit();
                             if (process.ExitCode != 0)
                             {
                                 throw new InvalidDataException($"FFmpeg code {process.ExitCode} : {errors.Trim()}");
                             }
-                        }
-                        SaveCache(cache, key, ".ogg", dest, log);
+                        });
                         audio++;
-                        log.Add("OGG OK : " + relative);
                         break;
                     }
                     case ".xwb" or ".xsb" or ".xgs":
