@@ -4,11 +4,8 @@ namespace PixelBoarderStandalone.Tests;
 
 public class AssetConverterTests
 {
-    private static AssetConverter.Result Convert(string folder, out string output)
-    {
-        output = Path.Combine(folder, "Content_V316_Experimental");
-        return AssetConverter.AnalyzeAndConvert(Path.Combine(folder, "Raw"), output, Path.Combine(folder, "report.txt"), (_, _, _) => { }, "ffmpeg");
-    }
+    private static AssetConverter.Result Convert(string folder, Action<int, int, string>? progress = null) =>
+        AssetConverter.AnalyzeAndConvert(Path.Combine(folder, "Raw"), Path.Combine(folder, "Out"), Path.Combine(folder, "report.txt"), progress ?? ((_, _, _) => { }), "ffmpeg");
 
     private static void Write(string folder, string relative, byte[] data)
     {
@@ -31,7 +28,7 @@ public class AssetConverterTests
         Write(folder, "_extraction_v302.ok", []);
         var seen = new List<string>();
 
-        var result = AssetConverter.AnalyzeAndConvert(Path.Combine(folder, "Raw"), Path.Combine(folder, "Out"), Path.Combine(folder, "report.txt"), (done, total, file) => seen.Add($"{done}/{total} {file}"), "ffmpeg");
+        var result = Convert(folder, (done, total, file) => seen.Add($"{done}/{total} {file}"));
 
         Assert.Equal(new AssetConverter.Result(5, 2, 0, 2, 2, 1, 0, Path.Combine(folder, "report.txt"), true, 0), result);
         Assert.Equal(["1/5 Audio/Wave Bank.xwb", "2/5 Scenes/easy/01_olympic_jump.xml", "3/5 Songs/Youdo_Sunshine_On_Your_Face.wma", "4/5 Textures/debug_line.xnb", "5/5 Textures/snowboard.xnb"], seen);
@@ -51,7 +48,7 @@ public class AssetConverterTests
         Assert.Equal("<Scene />", File.ReadAllText(Path.Combine(folder, "Out", "Scenes", "easy", "01_olympic_jump.xml")));
 
         Directory.Delete(Path.Combine(folder, "Out"), true);
-        Assert.Equal(result, AssetConverter.AnalyzeAndConvert(Path.Combine(folder, "Raw"), Path.Combine(folder, "Out"), Path.Combine(folder, "report.txt"), (_, _, _) => { }, "ffmpeg"));
+        Assert.Equal(result, Convert(folder));
         var report = File.ReadAllText(Path.Combine(folder, "report.txt"));
         Assert.Contains("PNG REUTILISE : Textures/snowboard.xnb", report);
         Assert.Contains("OGG REUTILISE : Songs/Youdo_Sunshine_On_Your_Face.wma", report);
@@ -68,10 +65,10 @@ public class AssetConverterTests
         Write(folder, "Textures/snow_01.xnb", Made.Texture('x', 32, 32, new uint[4]));
         Write(folder, "Songs/broken.wma", Made.Wma());
 
-        var result = Convert(folder, out var output);
+        var result = Convert(folder);
 
         Assert.Equal((5, 4, 1, 3, 0, 0, 3, false), (result.RawFiles, result.XnbFiles, result.CompressedXnb, result.PlainXnb, result.TexturesConverted, result.AudioConverted, result.Unsupported, result.Ready));
-        Assert.False(Directory.Exists(Path.Combine(output, "Textures")));
+        Assert.False(Directory.Exists(Path.Combine(folder, "Out", "Textures")));
         var report = File.ReadAllText(result.ReportFile);
         Assert.Contains("ECHEC : Songs/broken.wma ; FFmpeg code", report);
         Assert.Contains("ECHEC : Textures/snow_01.xnb", report);
