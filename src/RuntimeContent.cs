@@ -158,7 +158,7 @@ internal static class RuntimeContent
         // Fully transparent pixels are dropped. Each entry is x and y relative to the rect, a 1x1
         // size, RGB, and the red channel of the _h atlas at the same point. A 10x4 rect yields at
         // most 40 entries.
-        foreach(var kv in rects){var r=kv.Value;var list=new List<object[]>();for(int y=0;y<r[3];y++)for(int x=0;x<r[2];x++){var c=atlas.GetPixel(r[0]+x,r[1]+y);if(c.A==0)continue;list.Add(new object[]{x,y,1,1,new[]{c.R,c.G,c.B},atlasH.GetPixel(r[0]+x,r[1]+y).R});}count+=list.Count;pixels.Add(kv.Key,new{p=list,w=r[2],h=r[3]});}
+        foreach(var kv in rects){var r=kv.Value;var list=new List<object[]>();for(int y=0;y<r[3];y++)for(int x=0;x<r[2];x++){var c=atlas.GetPixel(r[0]+x,r[1]+y);if(c.A==0)continue;list.Add(new object[]{x,y,1,1,new int[]{c.R,c.G,c.B},atlasH.GetPixel(r[0]+x,r[1]+y).R});}count+=list.Count;pixels.Add(kv.Key,new{p=list,w=r[2],h=r[3]});}
         var generated=Path.Combine(root,"Generated");Directory.CreateDirectory(generated);var path=Path.Combine(generated,"runtime316.js");
         // The script is written whole to .tmp and then moved, so a failed serialise leaves any
         // earlier runtime316.js in place.

@@ -6,7 +6,13 @@ public class RuntimeContentTests
     public void PrepareWritesTheBoardVariantsAndTheRuntimeScript()
     {
         var root = Made.Folder();
-        RuntimeContent.Prepare(root, Made.Converted(root));
+        var result = Made.Converted(root);
+        var atlas = Path.Combine(root, "Textures", "sprite_atlas.png");
+        Size size;
+        using (var blank = new Bitmap(atlas))
+            size = blank.Size;
+        Made.Png(atlas, size.Width, size.Height, (x, y) => x == 1 && y == 0 ? Color.FromArgb(9, 1, 2, 3) : Color.Transparent);
+        RuntimeContent.Prepare(root, result);
 
         Assert.Equal(41, Directory.GetFiles(Path.Combine(root, "Textures", "board108"), "*.png").Length);
         using (var variant = new Bitmap(Path.Combine(root, "Textures", "board108", "5.png")))
@@ -18,6 +24,8 @@ public class RuntimeContentTests
         var script = File.ReadAllText(Path.Combine(root, "Generated", "runtime316.js"));
         foreach (var constant in new[] { "GLYPHS98", "VOXEL_PIXELS", "ORIGINAL_SPRITE_RECTS", "SCENES", "MENU98" })
             Assert.Contains($"\nconst {constant}=", "\n" + script);
+        // Each opaque sprite pixel carries its colour as three numbers.
+        Assert.Contains("""{"p":[[1,0,1,1,[1,2,3],0]],"w":4,"h":2}""", script);
         Assert.Contains("""[{"name":"Sound","children":[]},{"name":"Music","children":[]},{"name":"Key Bindings","id":"249","children":[]},{"name":"Controls","children":[]},{"name":"Others",""", script);
         Assert.Contains("""{"spawn":[1,2],"values":{"spawn":"1 2","text":"Rockets and Lifts"},"children":[{"x":"3","type":"Arrow"}]}""", script);
     }
