@@ -8,9 +8,7 @@ public class RuntimeContentTests
         var root = Made.Folder();
         var result = Made.Converted(root);
         var atlas = Path.Combine(root, "Textures", "sprite_atlas.png");
-        Size size;
-        using (var blank = new Bitmap(atlas))
-            size = blank.Size;
+        var size = Made.Field<Dictionary<string, (int Width, int Height)>>(typeof(AssetConverter), "ReferenceDimensions")["sprite_atlas"];
         Made.Png(atlas, size.Width, size.Height, (x, y) => x == 1 && y == 0 ? Color.FromArgb(9, 1, 2, 3) : Color.Transparent);
         RuntimeContent.Prepare(root, result);
 
