@@ -1,15 +1,11 @@
-using System.Drawing.Drawing2D;
-using System.Diagnostics.CodeAnalysis;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
-using System.Text;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
 using System.Text.Json;
-using System.Runtime.Versioning;
 
 namespace PixelBoarderStandalone;
 

@@ -1,11 +1,6 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text.Json;
-using System.Drawing;
 using System.Drawing.Imaging;
-using System.IO;
 using System.Xml.Linq;
 
 namespace PixelBoarderStandalone;
