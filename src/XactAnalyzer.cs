@@ -88,7 +88,7 @@ internal static class XactAnalyzer
             // In compact records the low 21 bits are an offset in align units, and the top 11 bits
             // are subtracted from the gap to the next entry. The last entry runs to the end of
             // segment 4. For example, raw offset 3 with align 2048 gives byte 6144.
-            if (compact) { var raw = U(entry); long compactOffset = (long)(raw & 0x1FFFFF) * align; off = checked((int)compactOffset); int nextOffset = i + 1 < count ? checked((int)((long)(U(entry + stride) & 0x1FFFFF) * align)) : segments[4].Length; len = checked(nextOffset - off - (int)(raw >> 21)); format = compactType; }
+            if (compact) { var raw = U(entry); off = checked((int)((raw & 0x1FFFFF) * align)); int nextOffset = i + 1 < count ? checked((int)((U(entry + stride) & 0x1FFFFF) * align)) : segments[4].Length; len = checked(nextOffset - off - (int)(raw >> 21)); format = compactType; }
             else { durationRaw = U(entry) >> 4; format = U(entry + 4); off = I(entry + 8); len = I(entry + 12); data0 = U(entry + 16); data1 = U(entry + 20); }
             // Offsets are relative to segment 4, so each range is checked against that segment's
             // length.
