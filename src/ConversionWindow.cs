@@ -97,7 +97,7 @@ internal sealed class ConversionWindow : Form
             File.WriteAllText(report, "PIXEL BOARDER PC v1.0 (V321) - DEMARRAGE\n" + DateTime.Now.ToString("s"));
 
             var known = Path.Combine(settings, "OriginalXboxPath.txt");
-            var original = Path.Combine(AppContext.BaseDirectory, "E7AA5D22BEB8422ACCDD0C000BC92A1DD0454E2E58");
+            var original = Path.Combine(AppContext.BaseDirectory, Program.Original);
             // A file beside the executable wins; the remembered path is used only when that file
             // is absent.
             if (!File.Exists(original) && File.Exists(known))
@@ -138,7 +138,7 @@ internal sealed class ConversionWindow : Form
             {
                 using (var stream = File.OpenRead(original))
                 {
-                    if (stream.Length != 73764864L)
+                    if (stream.Length != StfsExtractor.ContainerSize)
                     {
                         throw new InvalidDataException("Taille Xbox inattendue.");
                     }

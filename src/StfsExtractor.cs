@@ -11,7 +11,7 @@ internal static class StfsExtractor
     private const int BlockSize = 4096;
     private const int EntrySize = 64;
     private const int FileTableBlocks = 5;
-    private const long ContainerSize = 73_764_864;
+    internal const long ContainerSize = 73_764_864;
 
     internal sealed record Entry(
         int Id, string Name, bool IsDirectory, ushort Parent,

@@ -135,7 +135,7 @@ internal static class Made
     internal static string Container(string path, Dictionary<string, byte[]> files, bool contentAtRoot = false)
     {
         using var stream = File.Create(path);
-        stream.SetLength(73_764_864);
+        stream.SetLength(StfsExtractor.ContainerSize);
         stream.Write("LIVE"u8.ToArray(), 0, 4);
         var folders = new Dictionary<string, int>();
         int next = 0, block = 5;
