@@ -13,7 +13,7 @@ static class FfmpegDependency
 {
     const string Version = "7.1.1";
     const string ArchiveHash = "04861D3339C5EBE38B56C19A15CF2C0CC97F5DE4FA8910E4D47E5E6404E4A2D4";
-    const string Name = "ffmpeg-7.1.1-essentials_build";
+    const string Name = "ffmpeg-" + Version + "-essentials_build";
     static string Hash(string path)
     {
         using var s = File.OpenRead(path);
@@ -39,13 +39,13 @@ static class FfmpegDependency
             string temp = archive + "." + Guid.NewGuid().ToString("N") + ".download";
             try
             {
-                status("Telechargement FFmpeg 7.1.1 depuis GitHub...");
+                status("Telechargement FFmpeg " + Version + " depuis GitHub...");
                 using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(15) };
                 // With ResponseHeadersRead, the client timeout ends once headers arrive, so this
                 // token also bounds the body reads below.
                 using var cancel = new CancellationTokenSource(TimeSpan.FromMinutes(15));
                 using var response = client.GetAsync(
-                    "https://github.com/GyanD/codexffmpeg/releases/download/7.1.1/" +
+                    "https://github.com/GyanD/codexffmpeg/releases/download/" + Version + "/" +
                     Name + ".zip",
                     HttpCompletionOption.ResponseHeadersRead,
                     cancel.Token).GetAwaiter().GetResult();
