@@ -373,7 +373,7 @@ internal sealed class LocalServer : IDisposable
             throw new InvalidDataException("Les pages du jeu manquent dans l'EXE.");
         // HttpListener prefixes must end with "/"; the navigation and origin checks compare
         // against this same string.
-        Url = $"http://127.0.0.1:{43185}/"; listener.Prefixes.Add(Url); listener.Start();
+        Url = "http://127.0.0.1:43185/"; listener.Prefixes.Add(Url); listener.Start();
         _ = Task.Run(RunAsync);
     }
     private async Task RunAsync()
