@@ -115,8 +115,8 @@ internal static class XactAnalyzer
             if (big && bits == 16 && !Reference.ContainsKey(hash) && Reference.ContainsKey(rawHash)) { for (int p = 0; p < pcm.Length; p += 2) (pcm[p], pcm[p + 1]) = (pcm[p + 1], pcm[p]); hash = rawHash; }
             // A reference name is accepted only for mono 44100 Hz 16-bit sound. Anything else is
             // exported as unknown.
-            bool screenshotMatch = channels == 1 && rate == 44100 && bits == 16 && Reference.TryGetValue(hash, out _);
-            string detected = screenshotMatch ? Reference[hash] : "unknown";
+            bool referenceMatch = channels == 1 && rate == 44100 && bits == 16 && Reference.TryGetValue(hash, out _);
+            string detected = referenceMatch ? Reference[hash] : "unknown";
             string path = Path.Combine(output, $"{i:D3}_{detected}.wav");
             using (var wav = new BinaryWriter(File.Create(path)))
             {
@@ -128,14 +128,14 @@ internal static class XactAnalyzer
             }
             // Only the first entry matching an effect is copied. Later duplicates stay only in
             // XactExperimental.
-            if (screenshotMatch && named.Add(detected))
+            if (referenceMatch && named.Add(detected))
             {
                 // Sounds already exists because XactExperimental was created inside it.
                 string finalPath = Path.Combine(outputRoot, "Sounds", detected + ".wav");
                 File.Copy(path, finalPath, overwrite: true);
                 log.Add("WAV FINAL OK : " + detected);
             }
-            written++; log.Add($"XWB WAV OK : {i:D3} ; sha256={hash} ; reference V296={(screenshotMatch ? detected : "non identifie")} ; {path}");
+            written++; log.Add($"XWB WAV OK : {i:D3} ; sha256={hash} ; reference V296={(referenceMatch ? detected : "non identifie")} ; {path}");
         }
         log.Add($"XWB BILAN : {written}/{count} PCM extraits ; mapping XSB a valider");
         return named.Count;
