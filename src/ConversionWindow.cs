@@ -158,11 +158,11 @@ internal sealed class ConversionWindow : Form
                 {
                     StfsExtractor.ExtractContent(original, extracted, null);
                 }
-                var rom = Path.Combine(settings, "Content_V316_Experimental");
+                var gameContent = Path.Combine(settings, "Content_V316_Experimental");
                 // Reports (0, 1, text) so the bar stays empty with a message during this step.
                 var ffmpeg = FfmpegDependency.Ensure(settings, text => reporter.Report((0, 1, text)));
-                var converted = AssetConverter.AnalyzeAndConvert(extracted, rom, report!, (d, n, f) => reporter.Report((d, n, f)), ffmpeg);
-                RuntimeContent.Prepare(rom, converted);
+                var converted = AssetConverter.AnalyzeAndConvert(extracted, gameContent, report!, (d, n, f) => reporter.Report((d, n, f)), ffmpeg);
+                RuntimeContent.Prepare(gameContent, converted);
                 return converted;
             });
 
