@@ -250,10 +250,10 @@ internal static class AssetConverter
                                 log.Add("XNB TYPE NON GERE : " + relative + " ; " + type);
                                 break;
                             }
-                            int Int32() => big ? BinaryPrimitives.ReverseEndianness(reader.ReadInt32()) : reader.ReadInt32();
-                            int format = Int32(), width = Int32(), height = Int32();
-                            Int32();
-                            var bytes = Int32();
+                            int ReadOrderedInt32() => big ? BinaryPrimitives.ReverseEndianness(reader.ReadInt32()) : reader.ReadInt32();
+                            int format = ReadOrderedInt32(), width = ReadOrderedInt32(), height = ReadOrderedInt32();
+                            ReadOrderedInt32();
+                            var bytes = ReadOrderedInt32();
                             if (format != 0 || !ReferenceDimensions.TryGetValue(name, out var reference) || reference != (width, height))
                             {
                                 unsupported++;
@@ -271,7 +271,7 @@ internal static class AssetConverter
                                 var pixels = new int[width * height];
                                 for (var i = 0; i < pixels.Length; i++)
                                 {
-                                    var word = (uint)Int32();
+                                    var word = (uint)ReadOrderedInt32();
                                     pixels[i] = (int)((word & 0xFF000000) | ((word & 0xFF) << 16) | (word & 0xFF00) | ((word >> 16) & 0xFF));
                                 }
                                 using var bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
