@@ -123,7 +123,7 @@ internal sealed class ConversionWindow : Form
 
             // Created on the UI thread, so reports from the worker update the controls there.
             // Example: 3 of 8 shows 37 %; Max(1, Total) avoids a division by zero.
-            var progressReporter = new Progress<(int Done, int Total, string Text)>(p =>
+            IProgress<(int Done, int Total, string Text)> reporter = new Progress<(int Done, int Total, string Text)>(p =>
             {
                 bar.Style = ProgressBarStyle.Continuous;
                 bar.Maximum = Math.Max(1, p.Total);
@@ -131,7 +131,6 @@ internal sealed class ConversionWindow : Form
                 bar.Value = Math.Min(p.Done, bar.Maximum);
                 status.Text = $"{p.Done} / {p.Total} fichiers ({100 * p.Done / Math.Max(1, p.Total)} %)\n{p.Text}";
             });
-            IProgress<(int Done, int Total, string Text)> reporter = progressReporter;
 
             status.Text = "Verification et extraction du conteneur Xbox...";
             var result = await Task.Run(() =>
