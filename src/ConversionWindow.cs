@@ -33,8 +33,8 @@ internal sealed class ConversionWindow : Form
 
     public ConversionWindow(EventWaitHandle activate)
     {
-        // Ordre des contrôles : un Label Fill doit être ajouté avant les zones
-        // Bottom et Top afin de dépenser la hauteur restante, sans se coincer.
+        // Control order: the Fill label must be added before the Bottom and Top areas so that it
+        // takes the remaining height without being squeezed.
         Text = "Pixel Boarder PC v1.0 - Preparation des ressources";
         ClientSize = new Size(600, 300);
         MinimumSize = new Size(480, 300);
