@@ -70,12 +70,12 @@ internal static class XactAnalyzer
             Bounds(segments[i].Offset, segments[i].Length);
             log.Add($"XWB SEGMENT {i} : offset={segments[i].Offset} ; length={segments[i].Length}");
         }
-        int b = segments[0].Offset;
+        int bank = segments[0].Offset;
         // The bank fields read below reach up to byte 88 of segment 0.
         if (segments[0].Length < 88) throw new InvalidDataException("XWB bank metadata truncated");
-        uint flags = U(b); int count = I(b + 4); int stride = I(b + 72); int nameSize = I(b + 76); int align = I(b + 80); uint compactType = U(b + 84);
+        uint flags = U(bank); int count = I(bank + 4); int stride = I(bank + 72); int nameSize = I(bank + 76); int align = I(bank + 80); uint compactType = U(bank + 84);
         bool compact = (flags & 0x00020000) != 0;
-        log.Add($"XWB BANK : {S(b + 8, 64)} ; flags=0x{flags:X8} ; count={count} ; stride={stride} ; names={nameSize} ; align={align} ; compact={compact}");
+        log.Add($"XWB BANK : {S(bank + 8, 64)} ; flags=0x{flags:X8} ; count={count} ; stride={stride} ; names={nameSize} ; align={align} ; compact={compact}");
         // Every entry record must fit inside segment 1, and compact entries need a positive
         // alignment to turn units into bytes.
         if (count is < 0 or > 100000 || stride < (compact ? 4 : 24) || (long)count * stride > segments[1].Length || (compact && align <= 0)) throw new InvalidDataException("XWB metadata incoherent");
@@ -84,12 +84,12 @@ internal static class XactAnalyzer
         for (int i = 0; i < count; i++)
         {
             int entry = segments[1].Offset + i * stride;
-            uint format = 0, durationRaw = 0, data0 = 0, data1 = 0; int off, len;
+            uint format = 0, durationRaw = 0, loopStart = 0, loopLength = 0; int off, len;
             // In compact records the low 21 bits are an offset in align units, and the top 11 bits
             // are subtracted from the gap to the next entry. The last entry runs to the end of
             // segment 4. For example, raw offset 3 with align 2048 gives byte 6144.
             if (compact) { var raw = U(entry); off = checked((int)((raw & 0x1FFFFF) * align)); int nextOffset = i + 1 < count ? checked((int)((U(entry + stride) & 0x1FFFFF) * align)) : segments[4].Length; len = checked(nextOffset - off - (int)(raw >> 21)); format = compactType; }
-            else { durationRaw = U(entry) >> 4; format = U(entry + 4); off = I(entry + 8); len = I(entry + 12); data0 = U(entry + 16); data1 = U(entry + 20); }
+            else { durationRaw = U(entry) >> 4; format = U(entry + 4); off = I(entry + 8); len = I(entry + 12); loopStart = U(entry + 16); loopLength = U(entry + 20); }
             // Offsets are relative to segment 4, so each range is checked against that segment's
             // length.
             if (off < 0 || len < 0 || (long)off + len > segments[4].Length) throw new InvalidDataException($"XWB entry {i} hors limites");
@@ -99,7 +99,7 @@ internal static class XactAnalyzer
             // format packs the codec in bits 0-1, channels in 2-4, rate in 5-22, block in 23-30
             // and the 16-bit flag in bit 31.
             int codec = (int)(format & 3), channels = (int)((format >> 2) & 7), rate = (int)((format >> 5) & 0x3FFFF), block = (int)((format >> 23) & 0xFF), bits = (format >> 31) != 0 ? 16 : 8;
-            log.Add($"XWB ENTRY {i:D3} : name={name} ; format=0x{format:X8} ; codec={codec} ; channels={channels} ; rate={rate} ; block={block} ; bitsFlag={bits} ; bytes={len} ; offset={off} ; duration={durationRaw} ; loop={data0}+{data1}");
+            log.Add($"XWB ENTRY {i:D3} : name={name} ; format=0x{format:X8} ; codec={codec} ; channels={channels} ; rate={rate} ; block={block} ; bitsFlag={bits} ; bytes={len} ; offset={off} ; duration={durationRaw} ; loop={loopStart}+{loopLength}");
             // Only codec 0 is exported, and only when the data holds whole sample frames. For
             // example, stereo 16-bit needs a multiple of 4 bytes.
             if (codec != 0 || channels < 1 || rate < 1 || len == 0 || len % (channels * (bits / 8)) != 0) { log.Add($"XWB NON DECODE : {i:D3}"); continue; }
