@@ -10,6 +10,7 @@ internal static class StfsExtractor
 {
     private const int BlockSize = 4096;
     private const int EntrySize = 64;
+    private const int EntriesPerBlock = BlockSize / EntrySize;
     private const int FileTableBlocks = 5;
     internal const long ContainerSize = 73_764_864;
 
@@ -131,7 +132,7 @@ internal static class StfsExtractor
             source.Position = BlockOffset(block);
             var data = new byte[BlockSize];
             source.ReadExactly(data);
-            for (int i = 0; i < BlockSize / EntrySize; i++)
+            for (int i = 0; i < EntriesPerBlock; i++)
             {
                 var b = data.AsSpan(i * EntrySize, EntrySize);
                 byte flags = b[40];
@@ -151,7 +152,7 @@ internal static class StfsExtractor
                 // Directories must have size 0. Files need a positive size, a first block above 0
                 // and enough blocks, for example 5000 bytes needs at least 2.
                 if (dir ? size != 0 : size <= 0 || firstBlock <= 0 || blockCount < (size + BlockSize - 1L) / BlockSize) continue;
-                result.Add(new(block * (BlockSize / EntrySize) + i, name, dir, parent, firstBlock, size, blockCount));
+                result.Add(new(block * EntriesPerBlock + i, name, dir, parent, firstBlock, size, blockCount));
             }
         }
         return result;
